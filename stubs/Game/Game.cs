@@ -26,7 +26,7 @@ public interface IDoodadController
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Crossbows }
+    public enum SkillType { Swords, Knives, Clubs, Spears, Axes, Bows, ElementalMagic, BloodMagic }
 }
 
 public class EffectList
@@ -52,7 +52,7 @@ public class HitData
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce;
     }
 
-    public enum HitType { Undefined, EnemyHit, PlayerHit }
+    public enum HitType { Undefined, PlayerHit }
 
     public DamageTypes m_damage;
     public float m_pushForce, m_backstabBonus = 1f, m_staggerMultiplier = 1f, m_skillRaiseAmount = 1f;
@@ -61,10 +61,9 @@ public class HitData
     public Skills.SkillType m_skill;
     public Vector3 m_point, m_dir;
     public HitType m_hitType;
-    Character m_attacker;
+    public Character m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker;
-    public Character GetAttacker() => m_attacker;
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
@@ -243,9 +242,9 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, OneHandedWeapon = 3, Bow = 4, Shield = 5, TwoHandedWeapon = 14, Torch = 15 }
+        public enum ItemType { None, OneHandedWeapon = 3, Torch = 15 }
 
-        public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch }
+        public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield }
 
         public class SharedData
         {

@@ -19,7 +19,7 @@ public static class Prefabs
         }.Select(n => new AnimationClip { name = n, length = 1f }).ToArray(),
         new[]
         {
-            Parameter("statei", AnimatorControllerParameterType.Int), Parameter("forward_speed", AnimatorControllerParameterType.Float),
+            Parameter("statei", AnimatorControllerParameterType.Int),
             Parameter("attach_lox", AnimatorControllerParameterType.Bool), Parameter("attach_horse", AnimatorControllerParameterType.Bool),
             Parameter("bow_aim", AnimatorControllerParameterType.Bool), Parameter("blocking", AnimatorControllerParameterType.Bool),
             Parameter("swing_longsword", AnimatorControllerParameterType.Trigger), Parameter("bow_fire", AnimatorControllerParameterType.Trigger),

@@ -24,7 +24,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
@@ -212,8 +211,6 @@ namespace UnityEngine
             m_components.Add(transform);
         }
 
-        public GameObject gameObject => this;
-
         /// <summary>Adds the component and runs its Awake, as the engine does.</summary>
         public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
 
@@ -227,9 +224,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => transform.GetComponent<T>();
-        public Component GetComponent(Type type) => transform.GetComponent(type);
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         public void GetComponentsInChildren<T>(List<T> results) => transform.GetComponentsInChildren(results);
     }
 

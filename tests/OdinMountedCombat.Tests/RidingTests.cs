@@ -1,3 +1,4 @@
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -78,6 +79,35 @@ public class RidingTests
         rider.AttachStop();
         Host.Frames(1, rider);
         Assert.False(rider.m_animator.GetBool("attach_lox"));
+    }
+
+    [Fact]
+    public void A_tame_that_keeps_its_riding_animation_keeps_its_own_seat_and_holds_its_boolean_off_while_attacking()
+    {
+        var original = File.ReadAllText(Host.SeatsPath);
+        var rider = Host.Rider("Horse(Clone)", "attach_horse");
+        try
+        {
+            File.WriteAllText(Host.SeatsPath, original + "\nHorse:\n  KeepRidingAnimation: true\n");
+            Assert.True(Host.FramesUntil(() => Host.Mounted(rider), rider));
+            Assert.Equal("Riding_Idle", Controller(rider)["Riding_Idle"].name);
+            Assert.Equal("Mounted_Attack1_2", Controller(rider)["Attack1"].name);
+            Assert.True(rider.m_animator.GetBool("attach_horse"));
+
+            rider.SetControls(Vector3.zero, true, false, false, false, false, false);
+            Host.Frames(2, rider);
+            Assert.False(rider.m_animator.GetBool("attach_horse"));
+            rider.SetControls(Vector3.zero, false, false, false, false, false, false);
+            rider.m_animator.CrossFadeInFixedTime(Host.Hash("Movement"), 0.2f, 0);
+            Host.Frames(2, rider);
+            Assert.Equal(Host.Hash("RideHorse"), Host.State(rider));
+            Assert.True(rider.m_animator.GetBool("attach_horse"));
+        }
+        finally
+        {
+            File.WriteAllText(Host.SeatsPath, original);
+        }
+        Assert.True(Host.FramesUntil(() => !Host.Mounted(rider), rider));
     }
 
     [Fact]
