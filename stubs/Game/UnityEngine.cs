@@ -388,7 +388,7 @@ namespace UnityEngine
         public float length;
     }
 
-    /// <summary>A bundle in the placeholder format: one clip name a line, each a blank clip.</summary>
+    /// <summary>A bundle in the placeholder format: one clip name a line ('#' a comment), each a blank clip.</summary>
     public class AssetBundle : Object
     {
         readonly HashSet<string> m_names;
@@ -397,7 +397,7 @@ namespace UnityEngine
         public static AssetBundle LoadFromStream(Stream stream)
         {
             using (var reader = new StreamReader(stream))
-                return new AssetBundle(reader.ReadToEnd().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
+                return new AssetBundle(reader.ReadToEnd().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && l[0] != '#'));
         }
 
         public T LoadAsset<T>(string name) where T : Object =>
