@@ -182,11 +182,9 @@ public class ConfigSync
         customValue.ValueChanged += () =>
         {
             if (!processingServerUpdate && ZNet.instance != null && ZNet.instance.IsServer())
-                Send(ZRoutedRpc.Everybody, Enumerable.Empty<OwnConfigEntryBase>(), new[] { customValue });
+                Send(ZRoutedRpc.Everybody, values: new[] { customValue });
         };
     }
-
-    private bool Synced(OwnConfigEntryBase entry) => entry.SynchronizedConfig;
 
     /// <summary>
     /// The server passes a change on to every client. A connected client sends it to the server, unless the
@@ -194,9 +192,9 @@ public class ConfigSync
     /// </summary>
     private void OnLocalChange(OwnConfigEntryBase entry)
     {
-        if (processingServerUpdate || !Synced(entry) || ZNet.instance == null) return;
+        if (processingServerUpdate || !entry.SynchronizedConfig || ZNet.instance == null) return;
         if (ZNet.instance.IsServer())
-            Send(ZRoutedRpc.Everybody, new[] { entry }, Enumerable.Empty<CustomSyncedValueBase>());
+            Send(ZRoutedRpc.Everybody, new[] { entry });
         else if (IsSourceOfTruth)
             return;
         else if (IsLocked && !IsAdmin)
@@ -205,7 +203,7 @@ public class ConfigSync
             Apply(() => entry.BaseConfig.BoxedValue = serverValues[entry]);
         }
         else
-            Send(ZNet.instance.GetServerPeer().m_uid, new[] { entry }, Enumerable.Empty<CustomSyncedValueBase>());
+            Send(ZNet.instance.GetServerPeer().m_uid, new[] { entry });
     }
 
     private static void Apply(Action apply)
@@ -215,13 +213,14 @@ public class ConfigSync
         finally { processingServerUpdate = false; }
     }
 
-    private void Send(long target, IEnumerable<OwnConfigEntryBase> entries, IEnumerable<CustomSyncedValueBase> values,
-        bool isAdmin = false)
+    /// <summary>This side's version, then the given entries (only those that sync) and custom values.</summary>
+    private void Send(long target, IEnumerable<OwnConfigEntryBase> entries = null,
+        IEnumerable<CustomSyncedValueBase> values = null, bool isAdmin = false)
     {
         var package = new ZPackage();
         package.Write(CurrentVersion ?? "");
         package.Write(isAdmin);
-        var sent = entries.Where(Synced).ToList();
+        var sent = (entries ?? Enumerable.Empty<OwnConfigEntryBase>()).Where(e => e.SynchronizedConfig).ToList();
         package.Write(sent.Count);
         foreach (var entry in sent)
         {
@@ -229,7 +228,7 @@ public class ConfigSync
             package.Write(entry.BaseConfig.Definition.Key);
             package.Write(entry.BaseConfig.GetSerializedValue());
         }
-        var customs = values.ToList();
+        var customs = (values ?? Enumerable.Empty<CustomSyncedValueBase>()).ToList();
         package.Write(customs.Count);
         foreach (var value in customs)
         {
@@ -251,7 +250,7 @@ public class ConfigSync
         for (var i = package.ReadInt(); i > 0; i--)
         {
             string section = package.ReadString(), key = package.ReadString(), value = package.ReadString();
-            var entry = allConfigs.FirstOrDefault(c => Synced(c) && c.BaseConfig.Definition.Section == section &&
+            var entry = allConfigs.FirstOrDefault(c => c.SynchronizedConfig && c.BaseConfig.Definition.Section == section &&
                 c.BaseConfig.Definition.Key == key);
             if (entry != null) entries.Add((entry, value));
         }
@@ -309,7 +308,7 @@ public class ConfigSync
         IsSourceOfTruth = truth;
         foreach (var entry in allConfigs)
             entry.BaseConfig.Description.Tags.OfType<ConfigurationManagerAttributes>().First().ReadOnly =
-                !truth && IsLocked && !IsAdmin && Synced(entry);
+                !truth && IsLocked && !IsAdmin && entry.SynchronizedConfig;
         SourceOfTruthChanged?.Invoke(truth);
     }
 
@@ -359,7 +358,7 @@ public class ConfigSync
                     configSync.Send(peer.m_uid, configSync.allConfigs, configSync.allCustomValues,
                         __instance.m_adminList.Contains(peer.m_hostName));
                 else
-                    configSync.Send(peer.m_uid, Enumerable.Empty<OwnConfigEntryBase>(), Enumerable.Empty<CustomSyncedValueBase>());
+                    configSync.Send(peer.m_uid);
             }
         }
     }

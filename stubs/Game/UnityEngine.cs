@@ -444,8 +444,6 @@ namespace UnityEngine
             m_parameters = parameters;
             m_states = states.Select(s => (Animator.StringToHash(s.path), Animator.StringToHash(s.tag ?? ""))).ToArray();
         }
-
-        public virtual AnimationClip[] animationClips => m_clips;
     }
 
     public class AnimatorOverrideController : RuntimeAnimatorController
@@ -485,8 +483,6 @@ namespace UnityEngine
                 return clip != null && m_overrides.TryGetValue(clip, out var o) && o != null ? o : clip;
             }
         }
-
-        public override AnimationClip[] animationClips => m_clips.Select(c => this[c.name]).ToArray();
     }
 
     public class Animator : Behaviour

@@ -44,11 +44,7 @@ public static class Host
         lock (Log) Log.Clear();
     }
 
-    public static T Setting<T>(string section, string key, T value)
-    {
-        Plugin.Config[section, key].BoxedValue = value;
-        return value;
-    }
+    public static void Setting(string section, string key, object value) => Plugin.Config[section, key].BoxedValue = value;
 
     /// <summary>Whether the player's ZDO says it rides with mounted combat.</summary>
     public static bool Mounted(Player player) =>

@@ -9,7 +9,8 @@ public class OtherModsTests
 {
     public OtherModsTests()
     {
-        Assert.NotNull(typeof(MountAttackController).Assembly);
+        // The other mods' stand-ins are loaded before the plug-in starts, as a loader would load them.
+        _ = typeof(MountAttackController).Assembly;
         Host.Reset();
     }
 
