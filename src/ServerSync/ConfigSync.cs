@@ -268,12 +268,12 @@ public class ConfigSync
             if (peer == null) return;
             if (!Accepts(version))
             {
-                Debug.LogWarning($"{DisplayName}: {peer.m_hostName} has version {version}, but {MinimumRequiredVersion} is required. Disconnecting it.");
+                Debug.LogWarning($"{DisplayName}: {peer.m_socket.GetHostName()} has version {version}, but {MinimumRequiredVersion} is required. Disconnecting it.");
                 ZNet.instance.Disconnect(peer);
                 return;
             }
             // Taken as this side's own change, so it is passed on to every client.
-            if (!IsLocked || ZNet.instance.m_adminList.Contains(peer.m_hostName))
+            if (!IsLocked || ZNet.instance.m_adminList.Contains(peer.m_socket.GetHostName()))
                 foreach (var (entry, value) in entries) entry.BaseConfig.SetSerializedValue(value);
             return;
         }
@@ -285,7 +285,8 @@ public class ConfigSync
             return;
         }
 
-        IsAdmin = isAdmin;
+        // Only the join tells this client whether it is an admin; what the server passes on to all says nothing of it.
+        if (IsSourceOfTruth) IsAdmin = isAdmin;
         Apply(() =>
         {
             foreach (var (entry, value) in entries)
@@ -350,13 +351,14 @@ public class ConfigSync
     [HarmonyPatch(typeof(ZNet), nameof(ZNet.RPC_PeerInfo))]
     private static class PeerInfoPatch
     {
-        private static void Postfix(ZNet __instance, ZNetPeer peer)
+        private static void Postfix(ZNet __instance, ZRpc rpc)
         {
+            var peer = __instance.GetPeer(rpc);
             foreach (var configSync in configSyncs)
             {
                 if (__instance.IsServer())
                     configSync.Send(peer.m_uid, configSync.allConfigs, configSync.allCustomValues,
-                        __instance.m_adminList.Contains(peer.m_hostName));
+                        __instance.m_adminList.Contains(peer.m_socket.GetHostName()));
                 else
                     configSync.Send(peer.m_uid);
             }

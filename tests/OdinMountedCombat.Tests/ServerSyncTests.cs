@@ -39,10 +39,22 @@ public class ServerSyncTests : IDisposable
         ZRoutedRpc.instance.m_id = id;
     }
 
+    static ZNetPeer Peer(long uid, string hostName) => new ZNetPeer(new HostSocket(hostName)) { m_uid = uid };
+
+    /// <summary>A peer connects and its info, its uid first, arrives.</summary>
+    void Connect(long uid, string hostName)
+    {
+        var peer = new ZNetPeer(new HostSocket(hostName));
+        m_net.m_peers.Add(peer);
+        var info = new ZPackage();
+        info.Write(uid);
+        m_net.RPC_PeerInfo(peer.m_rpc, new ZPackage(info.GetArray()));
+    }
+
     /// <summary>As the client: the server's info arrives and what was sent is delivered.</summary>
     void Join()
     {
-        m_net.RPC_PeerInfo(new ZNetPeer(1, "server"));
+        Connect(1, "server");
         ZRoutedRpc.instance.Deliver();
     }
 
@@ -58,7 +70,7 @@ public class ServerSyncTests : IDisposable
             Assert.True(Host.FramesUntil(() => Host.Mounted(rider), rider));
             m_bonus.Value = 2.5f;
             turnSpeed.Value = 500f;
-            m_net.RPC_PeerInfo(new ZNetPeer(2, "client"));
+            Connect(2, "client");
 
             Play(server: false, 2);
             File.WriteAllText(Host.SeatsPath, original);
@@ -87,8 +99,8 @@ public class ServerSyncTests : IDisposable
     public void Under_the_lock_a_clients_change_stays_aside_and_an_admins_reaches_the_server()
     {
         m_net.m_adminList.Add("admin");
-        m_net.RPC_PeerInfo(new ZNetPeer(2, "client"));
-        m_net.RPC_PeerInfo(new ZNetPeer(3, "admin"));
+        Connect(2, "client");
+        Connect(3, "admin");
 
         Play(server: false, 2);
         Join();
@@ -103,10 +115,17 @@ public class ServerSyncTests : IDisposable
         Play(server: false, 3);
         Join();
         Assert.False(attributes.ReadOnly);
+        Play(server: true, 1);
+        m_bonus.Value = 1.5f;
+        Play(server: false, 3);
+        m_net.m_peers.Add(Peer(1, "server"));
+        ZRoutedRpc.instance.Deliver();
+        Assert.Equal(1.5f, m_bonus.Value);
+        Assert.False(attributes.ReadOnly);
         m_bonus.Value = 2.5f;
 
         Play(server: true, 1);
-        m_net.m_peers.Add(new ZNetPeer(3, "admin"));
+        m_net.m_peers.Add(Peer(3, "admin"));
         m_bonus.Value = 1f;
         ZRoutedRpc.instance.Deliver();
         Assert.Equal(2.5f, m_bonus.Value);
@@ -117,7 +136,7 @@ public class ServerSyncTests : IDisposable
     {
         var sync = Sync;
         m_bonus.Value = 2.5f;
-        m_net.RPC_PeerInfo(new ZNetPeer(2, "client"));
+        Connect(2, "client");
         try
         {
             Play(server: false, 2);
@@ -128,7 +147,7 @@ public class ServerSyncTests : IDisposable
             Assert.Empty(m_net.m_peers);
 
             Play(server: true, 1);
-            m_net.m_peers.Add(new ZNetPeer(2, "client"));
+            m_net.m_peers.Add(Peer(2, "client"));
             ZRoutedRpc.instance.Deliver();
             Assert.Empty(m_net.m_peers);
         }
