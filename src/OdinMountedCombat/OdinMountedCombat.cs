@@ -97,6 +97,7 @@ internal static class MountSeatsFile
     private const string DefaultText = Header + DefaultBlocks;
 
     private static CustomSyncedValue<string> s_synced;
+    private static System.IO.FileSystemWatcher s_watcher;
     private static string FilePath => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, FileName);
     private static BepInEx.Logging.ManualLogSource s_logger;
 
@@ -134,7 +135,7 @@ internal static class MountSeatsFile
         s_synced.ValueChanged += () => MountedAttacks.SetSeats(s_synced.Value);
         MountedAttacks.SetSeats(s_synced.Value);
 
-        var watcher = new System.IO.FileSystemWatcher(BepInEx.Paths.ConfigPath, FileName);
+        var watcher = s_watcher = new System.IO.FileSystemWatcher(BepInEx.Paths.ConfigPath, FileName);
         watcher.Changed += Reload;
         watcher.Created += Reload;
         watcher.Renamed += Reload;

@@ -28,6 +28,8 @@ public class SeatsTests
         var original = File.ReadAllText(Host.SeatsPath);
         var rider = Host.Rider("Troll(Clone)");
         Assert.False(Host.Mounted(rider));
+        System.GC.Collect();
+        System.GC.WaitForPendingFinalizers();
         try
         {
             File.WriteAllText(Host.SeatsPath, original + "\nTroll:\n  SeatHeight: 0.1\n");
