@@ -72,6 +72,8 @@ public class HitData
 public class ZDO
 {
     readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
+    /// <summary>The one process plays every peer: the owner's view, whose handlers the ZDO's RPCs reach.</summary>
+    internal ZNetView m_ownerView;
 
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out var v) ? v != 0 : defaultValue;
@@ -91,7 +93,7 @@ public class ZNetView : MonoBehaviour
     void Awake()
     {
         m_owner = m_initZDO == null;
-        m_zdo = m_initZDO ?? new ZDO();
+        m_zdo = m_initZDO ?? new ZDO { m_ownerView = this };
         m_initZDO = null;
     }
 
@@ -105,7 +107,7 @@ public class ZNetView : MonoBehaviour
     /// <summary>Reaches the handler registered on this object, on its owner's side.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
-        if (m_functions.TryGetValue(method, out var f)) f.DynamicInvoke(new object[] { 0L }.Concat(parameters).ToArray());
+        if (m_zdo.m_ownerView.m_functions.TryGetValue(method, out var f)) f.DynamicInvoke(new object[] { 0L }.Concat(parameters).ToArray());
     }
 }
 

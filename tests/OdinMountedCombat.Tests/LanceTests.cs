@@ -94,13 +94,18 @@ public class LanceTests
         var rider = Lancer();
         var other = Prefabs.Player("Other");
         var mount = Prefabs.Tame("Lox(Clone)");
-        mount.transform.position = new Vector3(0.7f, 0f, 2.5f);
+        mount.transform.position = new Vector3(0.7f, 0f, 50f);
         Prefabs.Mount(other, mount);
-        rider.m_pvp = other.m_pvp = true;
+        // This peer's copy of the other peer's rider stands where the lance strikes.
+        var copy = Prefabs.Player("Other", other.m_nview.GetZDO());
+        copy.transform.position = new Vector3(0.7f, 2f, 2.5f);
+        rider.m_pvp = other.m_pvp = copy.m_pvp = true;
 
         Hold(rider, true, 6);
         Assert.False(other.IsAttached());
         Assert.Equal(12f, other.m_pushForce.magnitude, 2);
+        Assert.True(other.m_health < 100f);
+        Assert.Equal(100f, copy.m_health);
     }
 
     [Fact]
