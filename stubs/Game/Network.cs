@@ -1,6 +1,6 @@
-// Stand-in for the game's network (ZNet, ZNetPeer, ZRpc, ISocket, ZRoutedRpc, ZPackage), which no registry serves. One process
-// plays every side: what one side sends waits in ZRoutedRpc until the host delivers it, so the same objects can
-// act as the server and then as a client.
+// Stand-in for the game's network (ZNet, ZNetPeer, ZRpc, ISocket, ZRoutedRpc, ZPackage), which no registry serves.
+// One process plays every side: what one side sends waits in ZRoutedRpc until the host delivers it, so the same
+// objects can act as the server and then as a client.
 using System;
 using System.Collections.Generic;
 using System.IO;
