@@ -87,19 +87,17 @@ public class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
 
     ZDO m_zdo;
-    bool m_owner;
     readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
     void Awake()
     {
-        m_owner = m_initZDO == null;
         m_zdo = m_initZDO ?? new ZDO { m_ownerView = this };
         m_initZDO = null;
     }
 
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
-    public bool IsOwner() => m_owner;
+    public bool IsOwner() => m_zdo.m_ownerView == this;
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
