@@ -44,7 +44,7 @@ public class ServerSyncTests : IDisposable
     /// <summary>A peer connects and its info, its uid first, arrives.</summary>
     void Connect(long uid, string hostName)
     {
-        var peer = new ZNetPeer(new HostSocket(hostName));
+        var peer = Peer(0, hostName);
         m_net.m_peers.Add(peer);
         var info = new ZPackage();
         info.Write(uid);
