@@ -404,15 +404,14 @@ public class OdinMountedCombatPlugin : BaseUnityPlugin
     {
         // The resource name is written out here and isn't built from BundleName, so changing
         // BundleName doesn't change the lookup.
-        using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("OdinMountedCombat.assets.odinmountedcombat"))
+        // The bundle reads its assets from the stream, so the stream stays open for the bundle's life.
+        var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("OdinMountedCombat.assets.odinmountedcombat");
+        if (stream == null)
         {
-            if (stream == null)
-            {
-                Logger.LogWarning($"The {BundleName} bundle isn't embedded in this build: no mounted clips.");
-                return null;
-            }
-            return AssetBundle.LoadFromStream(stream);
+            Logger.LogWarning($"The {BundleName} bundle isn't embedded in this build: no mounted clips.");
+            return null;
         }
+        return AssetBundle.LoadFromStream(stream);
     }
 
     #region ConfigurationManager

@@ -391,17 +391,20 @@ namespace UnityEngine
     /// <summary>A bundle in the placeholder format: one clip name a line ('#' a comment), each a blank clip.</summary>
     public class AssetBundle : Object
     {
-        readonly HashSet<string> m_names;
-        AssetBundle(IEnumerable<string> names) => m_names = new HashSet<string>(names);
+        // As in the engine, an asset is read from the stream when it is loaded, so the stream must
+        // stay open while the bundle is used.
+        readonly Stream m_stream;
+        AssetBundle(Stream stream) => m_stream = stream;
 
-        public static AssetBundle LoadFromStream(Stream stream)
+        public static AssetBundle LoadFromStream(Stream stream) => new AssetBundle(stream);
+
+        public T LoadAsset<T>(string name) where T : Object
         {
-            using (var reader = new StreamReader(stream))
-                return new AssetBundle(reader.ReadToEnd().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && l[0] != '#'));
+            m_stream.Position = 0;
+            using (var reader = new StreamReader(m_stream, System.Text.Encoding.UTF8, true, 1024, true))
+                return typeof(T) == typeof(AnimationClip) && reader.ReadToEnd().Split('\n').Any(l => l.Trim() == name && name[0] != '#')
+                    ? (T)(Object)new AnimationClip { name = name } : null;
         }
-
-        public T LoadAsset<T>(string name) where T : Object =>
-            typeof(T) == typeof(AnimationClip) && m_names.Contains(name) ? (T)(Object)new AnimationClip { name = name } : null;
     }
 
     public enum HumanBodyBones
