@@ -402,7 +402,7 @@ namespace UnityEngine
         {
             m_stream.Position = 0;
             using (var reader = new StreamReader(m_stream, System.Text.Encoding.UTF8, true, 1024, true))
-                return typeof(T) == typeof(AnimationClip) && reader.ReadToEnd().Split('\n').Any(l => l.Trim() == name && name[0] != '#')
+                return typeof(T) == typeof(AnimationClip) && name[0] != '#' && reader.ReadToEnd().Split('\n').Any(l => l.Trim() == name)
                     ? (T)(Object)new AnimationClip { name = name } : null;
         }
     }
