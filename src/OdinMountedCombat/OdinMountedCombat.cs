@@ -146,7 +146,7 @@ internal static class MountSeatsFile
     }
 
     // A file from the old format keeps its numbers: everything in it stays, and every mount it's missing (they're
-    // new than the file) is filled in with the defaults. The old file is kept next to it as a .bak.
+    // newer than the file) is filled in with the defaults. The old file is kept next to it as a .bak.
     private static string UpgradeOld(string old)
     {
         // Mounts keep the old file's values. A default replaces an entry only when it is missing
@@ -181,17 +181,17 @@ internal static class MountSeatsFile
     {
         string[] rows =
         {
-            $"LegsOut: {ap(s.LegsOut)}", $"ThighsDown: {ap(s.ThighsDown)}", $"KneeBend: {ap(s.KneeBend)}",
-            $"FeetOut: {ap(s.FeetOut)}", $"SeatHeight: {ap(s.SeatHeight)}", $"SeatForward: {ap(s.SeatForward)}",
-            $"SeatTilt: {ap(s.SeatTilt)}", $"LeanForward: {ap(s.LeanForward)}",
+            $"LegsOut: {FormatNumber(s.LegsOut)}", $"ThighsDown: {FormatNumber(s.ThighsDown)}", $"KneeBend: {FormatNumber(s.KneeBend)}",
+            $"FeetOut: {FormatNumber(s.FeetOut)}", $"SeatHeight: {FormatNumber(s.SeatHeight)}", $"SeatForward: {FormatNumber(s.SeatForward)}",
+            $"SeatTilt: {FormatNumber(s.SeatTilt)}", $"LeanForward: {FormatNumber(s.LeanForward)}",
         };
         var lines = new List<string> { "", $"{s.Name}:" };
         if (s.KeepRidingAnimation)
             lines.Add("  KeepRidingAnimation: true");
         else
             lines.AddRange(rows.Select(l => "  " + l));
-        lines.Add($"  MeleeReach: {ap(s.MeleeReach)}");
-        lines.Add($"  PickupReach: {ap(s.PickupReach)}");
+        lines.Add($"  MeleeReach: {FormatNumber(s.MeleeReach)}");
+        lines.Add($"  PickupReach: {FormatNumber(s.PickupReach)}");
         if (!s.KeepRidingAnimation)
             lines.Add("  KeepRidingAnimation: false");
         // The saddle fitting stays in the file while the riding animation is kept: switch the switch back and it's there.
@@ -303,7 +303,7 @@ internal static class MountSeatsFile
     /// At most three decimals, invariant culture: 0.16666 gives "0.167", 14 gives "14", -41.4 gives
     /// "-41.4".
     /// </summary>
-    internal static string ap(float v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+    internal static string FormatNumber(float v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 }
 
 [BepInPlugin(ModGUID, ModName, ModVersion)]
