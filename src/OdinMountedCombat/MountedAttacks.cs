@@ -1464,10 +1464,9 @@ namespace OdinMountedCombat
             static void Postfix(Player __instance)
             {
                 if (__instance.m_nview == null || __instance.m_nview.GetZDO() == null) return;
-                var player = __instance;
                 // Registered on every player, so the RPC reaches whoever owns the struck
                 // character.
-                __instance.m_nview.Register<Vector3, float>(UnhorseRpc, (_, dir, power) => Unhorse(player, dir, power));
+                __instance.m_nview.Register<Vector3, float>(UnhorseRpc, (_, dir, power) => Unhorse(__instance, dir, power));
             }
         }
 
@@ -1581,7 +1580,7 @@ namespace OdinMountedCombat
             static bool Prepare() => Coordinator != null;
             static IEnumerable<MethodBase> TargetMethods() =>
                 new[] { "CanStartAttack", "AllowNativeHitTrigger" }
-                    .Select(name => (MethodBase)AccessTools.Method(Coordinator, name))
+                    .Select(name => AccessTools.Method(Coordinator, name))
                     .Where(method => method != null);
 
             static void Prefix(object __0)
@@ -1888,7 +1887,7 @@ namespace OdinMountedCombat
         [HarmonyPatch(typeof(Player), nameof(Player.AutoPickup))]
         static class AutoPickupPatch
         {
-            [HarmonyPriority(800)]
+            [HarmonyPriority(Priority.First)]
             static void Prefix(Player __instance, out float __state)
             {
                 // The range is kept and put back in the finalizer, so the added reach never builds
@@ -1898,7 +1897,7 @@ namespace OdinMountedCombat
                     __instance.m_autoPickupRange += PickupReach.Value + (RiderSeat(__instance)?.PickupReach ?? 0f);
             }
 
-            [HarmonyPriority(800)]
+            [HarmonyPriority(Priority.First)]
             static void Finalizer(Player __instance, float __state) => __instance.m_autoPickupRange = __state;
         }
 
@@ -1995,7 +1994,7 @@ namespace OdinMountedCombat
         [HarmonyPatch(typeof(ZSyncAnimation), nameof(ZSyncAnimation.RPC_SetTrigger))]
         static class RPC_SetTriggerPatch
         {
-            [HarmonyPriority(0)]
+            [HarmonyPriority(Priority.Last)]
             static void Postfix(ZSyncAnimation __instance, string name)
             {
                 var player = __instance.GetComponent<Player>();
