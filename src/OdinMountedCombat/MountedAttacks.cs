@@ -61,7 +61,7 @@ namespace OdinMountedCombat
             public float ThighsDown;   // deg
             // How far the knee bends further.
             public float KneeBend;     // deg
-            // How far the legs are turned about the shin.
+            // How far the legs are turned about the thigh.
             public float FeetOut;      // deg
             // Where the rider's pelvis goes. Up is the model's own, forward its nose.
             public float SeatHeight;   // m
@@ -439,7 +439,7 @@ namespace OdinMountedCombat
         static void LoadClipsFrom(AssetBundle bundle)
         {
             // Clips already loaded are skipped, so a second bundle only fills gaps.
-            foreach (var name in ClipMap.Values.Concat(BlockFamilies.Select(f => f.Item2)).Distinct())
+            foreach (var name in ClipMap.Values.Concat(BlockFamilies.Select(f => f.clip)).Distinct())
             {
                 if (s_clips.ContainsKey(name)) continue;
                 var clip = bundle.LoadAsset<AnimationClip>(name);
@@ -758,8 +758,8 @@ namespace OdinMountedCombat
         static void FootLance(Player player, Animator animator, Rider rider)
         {
             var lancing = LanceReady && player.m_visEquipment != null && s_lanceItems.Contains(player.m_visEquipment.m_rightItem);
-            var holding = animator.GetInteger(s_statei) == 4 || animator.GetInteger(s_statei) == 6;
-            var key = holding ? "Lance_Charge_Shield" : ChargeClip;
+            var withShield = animator.GetInteger(s_statei) == 4 || animator.GetInteger(s_statei) == 6;
+            var key = withShield ? "Lance_Charge_Shield" : ChargeClip;
 
             if (!lancing || !s_clips.ContainsKey(key))
             {
@@ -1293,7 +1293,7 @@ namespace OdinMountedCombat
             if (view.IsOwner())
             {
                 var sadle = Enabled.Value ? RiddenMount(player) : null;
-                var mount = sadle != null ? MountInfo(sadle).Seat : null;
+                var seat = sadle != null ? MountInfo(sadle).Seat : null;
                 mounted = sadle != null;
                 var attach = sadle != null ? sadle.m_attachAnimation : "";
                 // The default lox attach needs no redirect, so its hash stays 0.
@@ -1302,11 +1302,11 @@ namespace OdinMountedCombat
                 // Only ever written when it changes.
                 if (zdo.GetBool(s_mountedKey, false) != mounted) zdo.Set(s_mountedKey, mounted);
                 // Every seat key is written only when it differs, to avoid resending the ZDO.
-                if (zdo.GetInt(s_mountSeatKey, 0) != (mount != null ? mount.Hash : 0))
-                    zdo.Set(s_mountSeatKey, mount != null ? mount.Hash : 0, false);
+                if (zdo.GetInt(s_mountSeatKey, 0) != (seat != null ? seat.Hash : 0))
+                    zdo.Set(s_mountSeatKey, seat != null ? seat.Hash : 0, false);
                 if (zdo.GetInt(s_mountRideKey, 0) != rideHash) zdo.Set(s_mountRideKey, rideHash, false);
                 // The state the attach clip runs on, so every peer seats its character that way.
-                var keepHash = mounted && mount != null && mount.KeepRidingAnimation ? RideStateFor(attach) : 0;
+                var keepHash = mounted && seat != null && seat.KeepRidingAnimation ? RideStateFor(attach) : 0;
                 if (zdo.GetInt(s_mountKeepKey, 0) != keepHash) zdo.Set(s_mountKeepKey, keepHash, false);
             }
             else mounted = zdo.GetBool(s_mountedKey, false);
@@ -1744,30 +1744,30 @@ namespace OdinMountedCombat
                 if (seat.ThighsDown != 0f) upper.rotation = Quaternion.AngleAxis(seat.ThighsDown, body.right) * upper.rotation;
 
                 // Then widen them, about an axis taken from where they hang after that drop.
-                var shinDir = (lower.position - upper.position).normalized;
+                var thighDir = (lower.position - upper.position).normalized;
                 // The spread axis is taken after the drop; a leg pointing straight outward gives
                 // no axis and is not spread.
-                var crossAxis = Vector3.Cross(shinDir, outward);
+                var crossAxis = Vector3.Cross(thighDir, outward);
                 if (seat.LegsOut != 0f && crossAxis.sqrMagnitude > 1e-6f)
                     upper.rotation = Quaternion.AngleAxis(seat.LegsOut, crossAxis.normalized) * upper.rotation;
 
-                shinDir = (lower.position - upper.position).normalized;
-                var footDir = (foot.position - lower.position).normalized;
+                thighDir = (lower.position - upper.position).normalized;
+                var shinDir = (foot.position - lower.position).normalized;
 
                 if (seat.FeetOut != 0f)
                 {
                     // The sign makes the turn go the same way for both legs, since the outward
                     // axes point opposite ways.
-                    var inward = Vector3.Dot(Vector3.Cross(shinDir, footDir), outward) >= 0f ? 1f : -1f;
-                    upper.rotation = Quaternion.AngleAxis(seat.FeetOut * inward, shinDir) * upper.rotation;
+                    var inward = Vector3.Dot(Vector3.Cross(thighDir, shinDir), outward) >= 0f ? 1f : -1f;
+                    upper.rotation = Quaternion.AngleAxis(seat.FeetOut * inward, thighDir) * upper.rotation;
                 }
 
                 if (seat.KneeBend != 0f)
                 {
-                    shinDir = (lower.position - upper.position).normalized;
-                    footDir = (foot.position - lower.position).normalized;
+                    thighDir = (lower.position - upper.position).normalized;
+                    shinDir = (foot.position - lower.position).normalized;
 
-                    var hinge = Vector3.Cross(shinDir, footDir);
+                    var hinge = Vector3.Cross(thighDir, shinDir);
                     // A straight leg has no knee plane, so the mount's right axis stands in as the
                     // hinge.
                     if (hinge.sqrMagnitude < 1e-6f) hinge = body.right;
@@ -1775,17 +1775,17 @@ namespace OdinMountedCombat
                 }
             }
 
-            static void Aim(CharacterAnimEvent __instance, Player player, Rider rider, Animator animator, float deltaTime)
+            static void Aim(CharacterAnimEvent animEvent, Player player, Rider rider, Animator animator, float deltaTime)
             {
                 var mode = rider.Lance ? AimMode.Lance : AimModeOf(animator);
                 // Moves the weight by a share of the blend time each frame: with 0.2 s and 60 fps,
                 // 1/12 per frame, full in 0.2 s.
-                var weight = AimBlendTime.Value > 0f ? deltaTime / AimBlendTime.Value : 1f;
-                rider.AimWeight = Mathf.MoveTowards(rider.AimWeight, mode != AimMode.None ? 1f : 0f, weight);
+                var step = AimBlendTime.Value > 0f ? deltaTime / AimBlendTime.Value : 1f;
+                rider.AimWeight = Mathf.MoveTowards(rider.AimWeight, mode != AimMode.None ? 1f : 0f, step);
 
                 // The owner reads its own look direction, a remote peer the head look it was sent.
                 var local = player.m_nview.IsOwner();
-                var aim = local ? player.GetLookDir() : __instance.m_headLookDir;
+                var aim = local ? player.GetLookDir() : animEvent.m_headLookDir;
 
                 if (rider.AimWeight <= 0f || aim == Vector3.zero) return;
 
@@ -2023,11 +2023,11 @@ namespace OdinMountedCombat
                     s_logger?.LogInfo("Windstride's Bow Animations found: its bow poses are paused while riding an Odin Horse.");
 
                 var dualWield = FindType("DualWield.DualWield");
-                var aux = dualWield?.GetMethod("FastReplaceRAC",
+                var fastReplace = dualWield?.GetMethod("FastReplaceRAC",
                     BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                if (aux == null) return;
+                if (fastReplace == null) return;
 
-                Harmony.Patch(aux, prefix: new HarmonyMethod(
+                Harmony.Patch(fastReplace, prefix: new HarmonyMethod(
                     AccessTools.Method(typeof(CompatPatch), nameof(SkipWhileMounted))));
                 s_logger?.LogInfo("DualWield found: its animation swaps are paused while riding an Odin Horse.");
             }
