@@ -547,6 +547,7 @@ namespace OdinMountedCombat
         const float LanceHitReach = 0.45f;
 
         const float LanceHitRadius = 0.30f;
+        const float LanceSpeedMargin = 0.1f;
         static int s_lanceMask;
         static readonly Collider[] s_lanceOverlap = new Collider[32];
 
@@ -669,7 +670,7 @@ namespace OdinMountedCombat
             var min = LanceMinSpeed.Value;
             // Full power is kept above the minimum speed by a small margin, so the division below
             // never reaches zero or goes negative.
-            var full = Mathf.Max(min + 0.1f, LanceFullSpeed.Value);
+            var full = Mathf.Max(min + LanceSpeedMargin, LanceFullSpeed.Value);
             // Linear between the two speeds, capped by the maximum power: with min 4, full 10 and
             // a mount at 7, power is 0.5.
             var power = Mathf.Min((speed - min) / (full - min), LanceMaxPower.Value);
